@@ -60,7 +60,7 @@ class App : Form
         if ((k & Keys.Alt) != 0) m |= Native.MOD_ALT;
         if ((k & Keys.Control) != 0) m |= Native.MOD_CONTROL;
         if ((k & Keys.Shift) != 0) m |= Native.MOD_SHIFT;
-        return Native.RegisterHotKey(Handle, 1, m, (uint)k & 0xFFFF);
+        return Native.RegisterHotKey(Handle, 1, m, (uint)(k & Keys.KeyCode));
     }
 
     // The shortcut gets put right back if another app already has it, so you never end up with no key to press
