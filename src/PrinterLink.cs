@@ -304,7 +304,7 @@ internal class PrinterLink {
                         : code == 1 ? (pct <= 0 && Real(At(state, "layer")) <= 0) || (pct < 2 && (Real(At(state, "targetNozzleTemp")) - Real(At(state, "nozzleTemp")) > 8 || Real(At(state, "targetBedTemp0")) - Real(At(state, "bedTemp0")) > 4)) ? "PREPARE" : "RUNNING"
                         : code == 9 || code == 7 ? "PREPARE" : "IDLE";
                     Show(now, pct, left / 60, At(state, "layer"), At(state, "TotalLayer"), job,
-                        now == "PAUSE" && !(err == 0), Real(At(state, "nozzleTemp")), Real(At(state, "bedTemp0")));
+                        now == "PAUSE" && err != 0, Real(At(state, "nozzleTemp")), Real(At(state, "bedTemp0")));
                 }
             }
             finally { this.ws = null; }
