@@ -163,16 +163,16 @@ internal class PrinterLink {
 
     private void Octo() {
         int port = 0;
-        Exception first = null;
+        Exception last = null;
         foreach (int p in webPort > 0 ? new int[] { webPort } : new int[] { 80, 5000 }) {
             try { if (Json(Get(p, "/api/version")) != null) { port = p; break; } }
             catch (WebException e) {
-                first = e;
+                last = e;
                 HttpWebResponse x = e.Response as HttpWebResponse;
                 if (x != null && (x.StatusCode == HttpStatusCode.Unauthorized || x.StatusCode == HttpStatusCode.Forbidden)) throw new UnauthorizedAccessException("Wrong code");
-            } catch (Exception e) { first = e; }
+            } catch (Exception e) { last = e; }
         }
-        if (port == 0) throw first ?? new IOException("no answer");
+        if (port == 0) throw last ?? new IOException("no answer");
 
         int trouble = 0;
         while (!stop) {
@@ -208,12 +208,12 @@ internal class PrinterLink {
         int port = 0;
         string file = "";
         double total = 0;
-        Exception first = null;
+        Exception last = null;
         foreach (int p in webPort > 0 ? new int[] { webPort } : info.Model.Contains("Neptune") ? new int[] { 80, 7125 } : new int[] { 7125, 80 }) {
             try { if (At(Json(Get(p, "/server/info")), "result") != null) { port = p; break; } }
-            catch (Exception e) { first = e; }
+            catch (Exception e) { last = e; }
         }
-        if (port == 0) throw first ?? new IOException("no answer");
+        if (port == 0) throw last ?? new IOException("no answer");
 
         // sensors differ by machine
         List<string> sensors = new List<string>();
