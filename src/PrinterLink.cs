@@ -129,9 +129,9 @@ internal class PrinterLink {
     private static Dictionary<string, object> Map(object o) { return o as Dictionary<string, object>; }
 
     private static Dictionary<string, object> Json(string t) {
-        System.Web.Script.Serialization.JavaScriptSerializer re = new System.Web.Script.Serialization.JavaScriptSerializer();
-        re.MaxJsonLength = 8000000;
-        return Map(re.DeserializeObject(t));
+        System.Web.Script.Serialization.JavaScriptSerializer ser = new System.Web.Script.Serialization.JavaScriptSerializer();
+        ser.MaxJsonLength = 8000000;
+        return Map(ser.DeserializeObject(t));
     }
 
     private static object At(Dictionary<string, object> d, string k) { object o; return d != null && d.TryGetValue(k, out o) ? o : null; }
